@@ -78,3 +78,19 @@ internal sealed class HeldFieldSnapshot
     public float? CameraFov { get; set; }
     public bool Applied { get; set; }
 }
+
+internal enum AttackKind
+{
+    Normal,
+    Headshot,
+    Knife,
+    Grenade
+}
+
+/// <summary>Which game call reported a hit.</summary>
+internal enum HitEventSource
+{
+    LocalHit,
+    ObserverHit,
+    ObserverExplosionHit
+}
