@@ -9,7 +9,7 @@ using Xunit;
 
 namespace CFChallenge.Tests;
 
-/// <summary>A host with a pack of small WAVs in a new folder; Run returns what the stand-ins print.</summary>
+/// <summary>A host with a pack of small WAVs and PNG headers in a new folder; Run returns what the stand-ins print.</summary>
 internal sealed class Harness : IDisposable
 {
     public const string Pack = "plugins/CFFeedback/Default/";
@@ -18,7 +18,9 @@ internal sealed class Harness : IDisposable
 
     public Harness(string[] clips, params (string Path, string Text)[] files)
     {
-        foreach (var clip in clips) WriteWav(Pack + clip);
+        foreach (var clip in clips)
+            if (clip.EndsWith(".png")) Write(Pack + clip, [137, 80, 78, 71, 13, 10, 26, 10, 0, 0, 0, 13, 73, 72, 68, 82, 0, 0, 1, 0, 0, 0, 0, 128]);
+            else WriteWav(Pack + clip);
         foreach (var (path, text) in files) Write(path, Encoding.UTF8.GetBytes(text));
         Console.SetOut(_output);
         Host = new Host(Folder);
