@@ -69,4 +69,54 @@ public sealed class FeedbackTests
         Assert.Equal(.97f, exit.Scale, 4);
         Assert.Equal((0f, .94f), (over.Alpha, over.Scale));
     }
+
+    [Fact]
+    public void HitsFloatTheirDamageUpOnceEachWhenServerAndClientReportThem()
+    {
+        using var harness = WithVoices();
+
+        var output = harness.Run("spawn 1", "hit 1 40", "seen 1 40", "hit 1 25", "hit 1 25", "blast 1 7 other", "wait 0.3");
+
+        var forty = Harness.Lines(output, "label \"40\"");
+        Assert.Equal(3, forty.Length);
+        Assert.Equal(6, Harness.Lines(output, "label \"25\"").Length);
+        Assert.Empty(Harness.Lines(output, "label \"7\""));
+        Assert.Equal(["(x:695.6, y:409.1, width:80, height:30) RGBA(1, 1, 1, 0.88)", "(x:657.1, y:372.6, width:80, height:30) RGBA(1, 1, 1, 0.63)"],
+            new[] { forty[0], forty[2] }.Select(line => line[(line.IndexOf('(')..)]));
+    }
+
+    [Fact]
+    public void BossesAreCalledInTurnOnceAndEndWonOrLost()
+    {
+        using var harness = WithVoices();
+
+        var output = harness.Run("spawn 1 boss", "spawn 2 boss", "spawn 3", "die 1", "stop 1", "wait 0.1", "stop 2", "die 3", "stop 3", "wait 0.1");
+
+        Assert.Equal(["[Audio] round_start_1 volume 1 source 1", "[Audio] round_start_2 volume 1 source 1",
+            "[Audio] round_end_win volume 1 source 1", "[Audio] round_end_lose volume 1 source 1"], Harness.Lines(output, "[Audio]"));
+    }
+
+    [Fact]
+    public void EachWholeChunkOfBossDamageCountsAsAKill()
+    {
+        using var harness = WithVoices();
+        harness.Run("spawn 1 boss");
+
+        Assert.Empty(Harness.Lines(harness.Run("hit 1 60", "wait 0.1"), "combo_kill"));
+        Assert.Single(Harness.Lines(harness.Run("hit 1 60", "wait 0.1"), "combo_kill volume 1"));
+        Assert.Equal(["[Audio] multikill_2 volume 1 source 0", "[Audio] combo_kill volume 0.5 source 0"],
+            Harness.Lines(harness.Run("hit 1 80", "wait 0.1"), "source 0"));
+    }
+
+    [Fact]
+    public void BossDamageChunks()
+    {
+        var remainder = 30;
+        Assert.Equal((2, 0), (CfChallengeBehavior.AddBossDamage(ref remainder, 50, 40), remainder));
+        Assert.Equal((0, 0), (CfChallengeBehavior.AddBossDamage(ref remainder, -5, 40), remainder));
+        remainder = -5;
+        Assert.Equal((1, 10), (CfChallengeBehavior.AddBossDamage(ref remainder, 50, 40), remainder));
+        Assert.Equal((0, 10), (CfChallengeBehavior.AddBossDamage(ref remainder, 0, 40), remainder));
+        Assert.Equal((13, 0), (CfChallengeBehavior.AddBossDamage(ref remainder, 3, 0), remainder));
+    }
 }
