@@ -109,11 +109,7 @@ internal sealed class CfChallengeRuntime
     {
         if (!_records.TryGetValue(creature.GetEntityId(), out var record) || record.DeathPending) return;
         _records.Remove(record.CreatureId);
-        if (record.IsBoss && !record.BossEndAnnounced)
-        {
-            record.BossEndAnnounced = true;
-            Play("Round_End_Lose", 1f, true);
-        }
+        AnnounceBossEnd(record, "Round_End_Lose");
     }
 
     public void RecordCreatureHit(Creature creature, Player? attacker, Vector3 point, bool rangedHit, int damage, bool fromExplosion, bool headshot, HitEventSource source)
@@ -190,13 +186,17 @@ internal sealed class CfChallengeRuntime
     private void ResolveDeath(CreatureHitRecord record)
     {
         _records.Remove(record.CreatureId);
-        if (record.IsBoss && !record.BossEndAnnounced)
-        {
-            record.BossEndAnnounced = true;
-            Play("Round_End_Win", 1f, true);
-        }
+        AnnounceBossEnd(record, "Round_End_Win");
         if (record.Attacker != null && record.Attacker == Player.LocalPlayer)
             GiveKillFeedback(record.OfficialHeadshot ? AttackKind.Headshot : record.Kind, 1);
+    }
+
+    /// <summary>A boss's round ends once, won or lost.</summary>
+    private void AnnounceBossEnd(CreatureHitRecord record, string clipName)
+    {
+        if (!record.IsBoss || record.BossEndAnnounced) return;
+        record.BossEndAnnounced = true;
+        Play(clipName, 1f, true);
     }
 
     /// <summary>
