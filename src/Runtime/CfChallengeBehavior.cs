@@ -64,7 +64,7 @@ internal static class CfChallengeBehavior
         // 1.5. 250 melee damage on a boss gives 150.
         var baseGain = damage >= 200 ? 20f : damage >= 20 ? 2f : 1f;
         var meleeMultiplier = isMelee ? 5f : 1f;
-        var bossMultiplier = isBoss ? EntryScale : 1f;
+        var bossMultiplier = isBoss ? 1.5f : 1f;
         return baseGain * meleeMultiplier * bossMultiplier;
     }
 

@@ -128,8 +128,7 @@ internal static class CfChallengeHooks
         [HarmonyPostfix]
         private static void Postfix(Creature creature, int __state)
         {
-            var stateAfter = GetOfficialBonusCount();
-            if (__state >= 0 && stateAfter > __state)
+            if (__state >= 0 && GetOfficialBonusCount() > __state)
             {
                 CfChallengeRuntime.Current?.RecordOfficialHeadshot(creature);
             }

@@ -133,8 +133,8 @@ internal sealed class VanillaBlurBackdrop
         _panel.anchoredPosition = new Vector2(rect.center.x - Screen.width * .5f, Screen.height * .5f - rect.center.y);
         // The clone is scaled, not resized, relative to its own rect. The floor of 1 prevents
         // division by zero. A 400-wide rect on a 200-wide panel gives x scale 2.
-        var sourceWidth = (float)Math.Max(1, _panel.rect.width);
-        var sourceHeight = (float)Math.Max(1, _panel.rect.height);
+        var sourceWidth = Math.Max(1, _panel.rect.width);
+        var sourceHeight = Math.Max(1, _panel.rect.height);
         _panel.localScale = new Vector3(rect.width / sourceWidth, rect.height / sourceHeight, 1f);
         foreach (var image in _images)
         {
