@@ -1,9 +1,12 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 namespace CFChallenge.Plugin.Runtime;
 
@@ -36,7 +39,7 @@ internal sealed class CfChallengeAudioLibrary
     /// Keys are stored trimmed and lower-cased. A later load under the same name replaces the
     /// entry.
     /// </summary>
-    private readonly System.Collections.Generic.Dictionary<string, AudioClip> _clips = new(System.StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, AudioClip> _clips = new(StringComparer.OrdinalIgnoreCase);
     // A per-Unity-frame fingerprint alone is not enough: a caller may intentionally play the same
     // clip again in the very next DSP tick. Limit concurrent clip playback by true overlap instead.
     private readonly ConcurrentPlaybackLimiter _playbackLimiter = new();
@@ -87,8 +90,8 @@ internal sealed class CfChallengeAudioLibrary
             if (path == null || !File.Exists(path))
             {
                 // These two have empty defaults, so their absence is expected and not logged.
-                if (!mapping.Clip.Equals("GrenadeThrow", System.StringComparison.OrdinalIgnoreCase) &&
-                    !mapping.Clip.Equals("MultiKill_1", System.StringComparison.OrdinalIgnoreCase))
+                if (!mapping.Clip.Equals("GrenadeThrow", StringComparison.OrdinalIgnoreCase) &&
+                    !mapping.Clip.Equals("MultiKill_1", StringComparison.OrdinalIgnoreCase))
                     _log.LogWarning($"Audio mapping '{mapping.Clip}' does not resolve to a WAV inside the selected pack: {relative}");
             }
             else TryLoadClip(mapping.Clip, path);
@@ -109,7 +112,7 @@ internal sealed class CfChallengeAudioLibrary
         // Local and global instances of one clip are limited separately.
         var playbackKey = (global ? "global:" : "local:") + normalized;
         // Playback speed changes wall-clock duration. Clip.length remains the true audio duration.
-        var duration = clip.length / System.Math.Max(.01f, System.Math.Abs(source.pitch));
+        var duration = clip.length / Math.Max(.01f, Math.Abs(source.pitch));
         if (!_playbackLimiter.TryAcquire(playbackKey, AudioSettings.dspTime, duration, maxSimultaneousPerClip)) return false;
 
         source.PlayOneShot(clip, Mathf.Clamp01(volume));
@@ -144,7 +147,7 @@ internal sealed class CfChallengeAudioLibrary
             _clips[clipName] = clip;
             _log.LogInfo($"Loaded audio mapping '{logicalName}' from '{path}'.");
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             _log.LogWarning($"Could not load WAV '{path}': {ex.Message}");
         }
@@ -159,8 +162,8 @@ internal sealed class CfChallengeAudioLibrary
         // GetFullPath collapses "..", so a path leading outside the root loses the prefix and
         // yields null.
         var candidate = Path.GetFullPath(Path.Combine(rootFull, relativePath));
-        return candidate.StartsWith(rootFull, System.StringComparison.OrdinalIgnoreCase) &&
-            Path.GetExtension(candidate).Equals(requiredExtension, System.StringComparison.OrdinalIgnoreCase)
+        return candidate.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase) &&
+            Path.GetExtension(candidate).Equals(requiredExtension, StringComparison.OrdinalIgnoreCase)
                 ? candidate : null;
     }
     private static string NormalizeName(string value) => value.Trim().ToLowerInvariant();
@@ -177,10 +180,10 @@ internal sealed class CfChallengeAudioLibrary
         // "data" is never read.
         for (var cursor = 12; cursor + 8 <= bytes.Length;)
         {
-            var id = Encoding.ASCII.GetString(bytes, cursor, 4); var size = System.BitConverter.ToInt32(bytes, cursor + 4); var content = cursor + 8;
+            var id = Encoding.ASCII.GetString(bytes, cursor, 4); var size = BitConverter.ToInt32(bytes, cursor + 4); var content = cursor + 8;
             // Format fields are read from fixed offsets: format tag 0, channels 2, sample rate 4,
             // bits per sample 14.
-            if (id == "fmt ") { audioFormat = System.BitConverter.ToInt16(bytes, content); channels = System.BitConverter.ToInt16(bytes, content + 2); sampleRate = System.BitConverter.ToInt32(bytes, content + 4); bitsPerSample = System.BitConverter.ToInt16(bytes, content + 14); }
+            if (id == "fmt ") { audioFormat = BitConverter.ToInt16(bytes, content); channels = BitConverter.ToInt16(bytes, content + 2); sampleRate = BitConverter.ToInt32(bytes, content + 4); bitsPerSample = BitConverter.ToInt16(bytes, content + 14); }
             else if (id == "data") { dataOffset = content; dataSize = size; break; }
             // Chunks are padded to even length, so an odd size skips one extra byte.
             cursor += 8 + size + (size & 1);
@@ -195,9 +198,9 @@ internal sealed class CfChallengeAudioLibrary
         // Only 16-bit PCM (format 1) and 32-bit float (format 3) are decoded. 16-bit values are
         // divided by 32768 into [-1, 1).
         if (audioFormat == 1 && bitsPerSample == 16)
-            for (var i = 0; i < totalSamples; i++) samples[i] = System.BitConverter.ToInt16(bytes, dataOffset + i * 2) / 32768f;
+            for (var i = 0; i < totalSamples; i++) samples[i] = BitConverter.ToInt16(bytes, dataOffset + i * 2) / 32768f;
         else if (audioFormat == 3 && bitsPerSample == 32)
-            for (var i = 0; i < totalSamples; i++) samples[i] = System.BitConverter.ToSingle(bytes, dataOffset + i * 4);
+            for (var i = 0; i < totalSamples; i++) samples[i] = BitConverter.ToSingle(bytes, dataOffset + i * 4);
         else return null;
 
         // Unity expects frames per channel: 2000 stereo samples make 1000 frames.
